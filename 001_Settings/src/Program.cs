@@ -7,7 +7,6 @@
 using System.Linq;
 using System.Text;
 using HomeStream.Config;
-using HomeStream.Constants;
 using HomeStream.Media;
 using HomeStream.Qr;
 using HomeStream.Runtime;

@@ -83,7 +83,8 @@ public sealed class MediaFolder
 
 public enum MediaKind { Video, Audio, Image, Document, Archive, Code, Other }
 
-public enum Playability { Playable, NeedsServerStream, NeedsApp, Unsupported }
+/// <summary>How a file can be played, best first: MediaTypes ranks verdicts by this order.</summary>
+public enum Playability { Browser, SomeBrowsers, AppsOnly, NotSupported }
 
 /// <summary>
 /// Snapshot of one scan pass across all libraries.

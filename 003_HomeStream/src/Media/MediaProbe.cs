@@ -14,6 +14,73 @@ public static class MediaProbe
     /// </summary>
     private const int MaxBoxBytes = 64 << 20;
 
+    /// <summary>
+    /// Reads a file's container, tracks and tags, picking the reader from its first bytes. Never
+    /// throws for a file: a failed read or damaged content becomes <see cref="ProbeResult.Error"/>.
+    /// </summary>
+    public static ProbeResult Probe(string path) => Read(path, wantCover: false, out _);
+
+    /// <summary>The embedded picture (data, MIME type), or null.</summary>
+    public static (byte[] Data, string Type)? Cover(string path)
+    {
+        Read(path, wantCover: true, out var cover);
+        return cover;
+    }
+
+    private static ProbeResult Read(string path, bool wantCover, out (byte[] Data, string Type)? cover)
+    {
+        var r = new ProbeResult();
+        cover = null;
+        try
+        {
+            using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var head = new byte[12];
+            var n = fs.ReadAtLeast(head, head.Length, false);
+            fs.Position = 0;
+            string Ascii(int at, int length) => n >= at + length ? Encoding.ASCII.GetString(head, at, length) : "";
+
+            if (Ascii(4, 4) is "ftyp" or "moov" or "mdat" or "free" or "wide" or "skip")
+            {
+                ProbeMp4(fs, r, wantCover, out cover);
+                // Only a file whose index was found counts as MP4, so an incomplete one is
+                // reported by its error.
+                if (r.Error is null) r.Container = "mp4";
+            }
+            else if (n >= 4 && head[0] == 0x1A && head[1] == 0x45 && head[2] == 0xDF && head[3] == 0xA3)
+            {
+                ProbeMatroska(fs, r);
+            }
+            else if (Ascii(0, 4) == "fLaC")
+            {
+                r.Container = "flac";
+                ProbeFlac(fs, r, wantCover, out cover);
+            }
+            else if (Ascii(0, 3) == "ID3" || (n >= 2 && head[0] == 0xFF && (head[1] & 0xE0) == 0xE0))
+            {
+                r.Container = "mp3";
+                if (head[0] == (byte)'I') ProbeId3(fs, r, wantCover, out cover);
+                ProbeId3v1(fs, r);
+            }
+            else if (Ascii(0, 4) == "RIFF" && Ascii(8, 4) == "WAVE")
+            {
+                r.Container = "wav";
+            }
+        }
+        catch (UnauthorizedAccessException)
+        {
+            r.Error = "no permission to read the file";
+        }
+        catch (Exception ex) when (ex is InvalidDataException or EndOfStreamException or ArgumentException or IndexOutOfRangeException or OverflowException)
+        {
+            r.Error = "the content is damaged: " + ex.Message;
+        }
+        catch (IOException ex)
+        {
+            r.Error = "the file could not be read: " + ex.Message;
+        }
+        return r;
+    }
+
     #region  MP4 / M4A / M4V / MOV / M4B
 
     private static void ProbeMp4(FileStream fs, ProbeResult r, bool wantCover, out (byte[] Data, string Type)? cover)
@@ -736,7 +803,7 @@ public static class MediaProbe
             while (p + 8 <= end)
             {
                 long size = BinaryPrimitives.ReadUInt32BigEndian(b.AsSpan(p));
-                string type = Encoding.ASCII.GetString(b, p + 4, 4);
+                string type = Encoding.Latin1.GetString(b, p + 4, 4);
                 int hdr = 8;
                 // A size of 1 means a 64-bit size follows. If those 8 bytes don't fit, size stays
                 // 1, fails the header check and ends the walk.

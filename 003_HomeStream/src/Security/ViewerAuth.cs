@@ -157,8 +157,7 @@ public sealed class ViewerAuth(AuthService auth, ServerIdentity identity, Ops.IL
         _log.Info($"App signed in: '{device.Name}' ({ip}).");
         return new LoginResult(
             LoginOutcome.Ok, "Signed in.",
-            Session: _auth.CreateSession(deviceId, config, TokenLifetime),
-            Msix: null, Problem: null, Version: null, DeviceName: device.Name);
+            SessionToken: _auth.CreateSession(deviceId, config, TokenLifetime), DeviceName: device.Name);
 
         Task<LoginResult> Fail(string why)
         {

@@ -28,7 +28,7 @@ public static class AppLinkEndpoints
 
             var snap = server.Library.Snapshot;
             // The token carries the item id. A file removed from disk since the scan gives 404.
-            if (!snap.Items.TryGetValue(v.Value.Path, out var item) || item.Play == Playability.Unavailable
+            if (!snap.Items.TryGetValue(v.Value.ItemId, out var item) || item.Play == Playability.NotSupported
                 || !File.Exists(item.FullPath))
                 return Kestrel.Results.NotFound();
 

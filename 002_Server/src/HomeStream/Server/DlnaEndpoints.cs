@@ -109,7 +109,7 @@ public static class DlnaEndpoints
             // The snapshot can be older than the disk, so a file deleted since the last scan gives
             // 404.
             if (!server.Library.Snapshot.Items.TryGetValue(id, out var item)
-                || item.Play == Playability.Unavailable || !File.Exists(item.FullPath))
+                || item.Play == Playability.NotSupported || !File.Exists(item.FullPath))
                 return Kestrel.Results.NotFound();
 
             ctx.Response.Headers["transferMode.dlna.org"] = "Streaming";
@@ -199,13 +199,12 @@ public static class DlnaEndpoints
             .Select(l => snap.Folders[snap.Roots[l.Id]])
             .ToList();
 
-        // Folders come first, then items. Empty folders, unavailable items and music are left out.
+        // Folders come first, then items. Empty folders and unavailable items are left out.
         // Child counts use the same filter, so a container's count matches what browsing it lists.
         IEnumerable<(MediaFolder? Folder, MediaItem? Item)> Children(MediaFolder f) =>
             f.Folders.Select(id => snap.Folders[id]).Where(x => x.PlayableCount > 0)
                 .Select(x => ((MediaFolder?)x, (MediaItem?)null))
-                .Concat(f.Items.Select(id => snap.Items[id]).Where(i => i.Play != Playability.Unavailable
-                                                                        && i.Kind != MediaKind.Music)
+                .Concat(f.Items.Select(id => snap.Items[id]).Where(i => i.Play != Playability.NotSupported)
                     .Select(i => ((MediaFolder?)null, (MediaItem?)i)));
 
         IResult Didl(List<string> items, int totalMatches)
@@ -222,7 +221,7 @@ public static class DlnaEndpoints
                 list.Add(DlnaXml.Container("0", "-1", "HomeStream (" + cfg.ServerName + ")", roots.Count));
             else if (snap.Folders.TryGetValue(objectId, out var f))
                 list.Add(DlnaXml.Container(f.Id, f.ParentId ?? "0", f.Name, Children(f).Count()));
-            else if (snap.Items.TryGetValue(objectId, out var i) && i.Play != Playability.Unavailable)
+            else if (snap.Items.TryGetValue(objectId, out var i) && i.Play != Playability.NotSupported)
                 list.Add(DlnaXml.Item(i, i.FolderId, baseUrl, HasArt(i, snap)));
             else return Xml(DlnaXml.SoapFault(701, "No such object"), 500);
 

@@ -43,13 +43,13 @@ public static class ViewerApi
             var status = result.Outcome switch
             {
                 LoginOutcome.Ok => 200,
-                LoginOutcome.TooManyAttempts => 429,
-                LoginOutcome.Unavailable => 503,
+                LoginOutcome.LockedOut => 429,
+                LoginOutcome.NotSetUp => 503,
                 _ => 403,
             };
             // Retry-After is sent only for a positive delay.
             if (result.RetryAfterSeconds > 0) ctx.Response.Headers["Retry-After"] = result.RetryAfterSeconds.ToString();
-            // The status field is the lowercased outcome name, e.g. "toomanyattempts".
+            // The status field is the lowercased outcome name, e.g. "lockedout".
             // expiresInSeconds is 86400 (24 h) only when a token was issued, otherwise 0.
             return Results.Json(
                 new

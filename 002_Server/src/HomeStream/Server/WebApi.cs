@@ -113,9 +113,9 @@ public static class WebApi
                 folders = folder.Folders.Select(f => snap.Folders[f])
                     .Where(f => f.PlayableCount > 0 || server.Config.ShowUnsupportedFiles)
                     .Select(f => (object)FolderDto(f, snap, data)),
-                items = items.Where(i => i.Play != Playability.Unsupported).Select(i => (object)ItemDto(i, snap, data)),
+                items = items.Where(i => i.Play != Playability.NotSupported).Select(i => (object)ItemDto(i, snap, data)),
                 notPlayable = server.Config.ShowUnsupportedFiles
-                    ? items.Where(i => i.Play == Playability.Unsupported).Select(i => (object)new { file = i.FileName, reason = i.Note ?? "Not supported" })
+                    ? items.Where(i => i.Play == Playability.NotSupported).Select(i => (object)new { file = i.FileName, reason = i.Note ?? "Not supported" })
                     : Enumerable.Empty<object>()
             });
         });
@@ -145,7 +145,7 @@ public static class WebApi
             // at 60 folders and 200 items.
             var folders = snap.Folders.Values.Where(f => f.ParentId != null && f.PlayableCount > 0 && Match(f.Name))
                 .OrderBy(f => f.Name, NaturalComparer.Instance).Take(60).Select(f => (object)FolderDto(f, snap, data));
-            var items = snap.Items.Values.Where(i => i.Play != Playability.Unsupported && Match(i.Title, i.Artist, i.Album, i.FileName))
+            var items = snap.Items.Values.Where(i => i.Play != Playability.NotSupported && Match(i.Title, i.Artist, i.Album, i.FileName))
                 .OrderBy(i => i.Title, NaturalComparer.Instance).Take(200).Select(i => (object)ItemDto(i, snap, data));
             return Results.Json(new { folders, items });
         });
@@ -173,7 +173,7 @@ public static class WebApi
             var favouriteFolders = data.Favourites.Where(snap.Folders.ContainsKey).Select(id => FolderDto(snap.Folders[id], snap, data));
 
             var added = snap.Items.Values
-                .Where(i => i.Play != Playability.Unsupported && i.Kind == MediaKind.Movie)
+                .Where(i => i.Play != Playability.NotSupported && i.Kind == MediaKind.Video)
                 .OrderByDescending(i => i.Modified).Take(18)
                 .Select(i => ItemDto(i, snap, data));
 
@@ -205,9 +205,9 @@ public static class WebApi
                 return Results.NotFound();
             // This expects a Device already stored under "device" for the request.
             var device = (Device)ctx.Items["device"]!;
-            var isApp = device.Kind == DeviceKind.App;
-            // Files marked App are refused to browsers with 415, but still served to the app.
-            if (item.Play == Playability.Unsupported || (!isApp && item.Play == Playability.App))
+            var isApp = device.Kind == DeviceKind.Viewer;
+            // Files marked AppsOnly are refused to browsers with 415, but still served to the app.
+            if (item.Play == Playability.NotSupported || (!isApp && item.Play == Playability.AppsOnly))
                 return Results.Json(new { error = "This file cannot be played in a browser." }, statusCode: 415);
             if (!File.Exists(item.FullPath)) return Results.NotFound();
 
@@ -242,7 +242,7 @@ public static class WebApi
                     // song (540 s) that is not a movie gets no resume position.
                     var dur = b.Duration is double d2 && double.IsFinite(d2) ? d2 : item.Duration ?? 0;
                     // Only movies and files of ten minutes or more get a resume position.
-                    if (dur >= 600 || item.Kind == MediaKind.Movie)
+                    if (dur >= 600 || item.Kind == MediaKind.Video)
                         d.Progress[item.Id] = new PlayState { Position = Math.Max(0, pos), Duration = Math.Max(0, dur) };
                     // Pruning runs only when a position was sent. Above 5000 entries, the 500
                     // least recently updated are dropped, so 5001 becomes 4501.
@@ -440,7 +440,7 @@ public static class WebApi
             else return Results.NotFound(new { error = "Nothing to link to." });
 
             // App-only files stay, because the links are for external players.
-            items = items.Where(i => i.Play != Playability.Unsupported).ToList();
+            items = items.Where(i => i.Play != Playability.NotSupported).ToList();
             if (items.Count == 0) return Results.NotFound(new { error = "There is nothing playable here." });
 
             // Links stop working after the configured number of hours.
@@ -504,13 +504,13 @@ public static class WebApi
                 MaxAge = TimeSpan.FromDays(c.SessionDays),
                 IsEssential = true
             });
-        // Pending is 200 so the client keeps polling with the ticket. Failed is 503, and any other
+        // Pending is 200 so the client keeps polling with the ticket. NotSetUp is 503, and any other
         // outcome is 403.
         var status = r.Outcome switch
         {
             LoginOutcome.Ok or LoginOutcome.Pending => 200,
-            LoginOutcome.RateLimited => 429,
-            LoginOutcome.Failed => 503,
+            LoginOutcome.LockedOut => 429,
+            LoginOutcome.NotSetUp => 503,
             _ => 403
         };
         // Retry-After is sent only for a positive wait.
@@ -534,7 +534,7 @@ public static class WebApi
             ["title"] = i.Title,
             ["file"] = i.FileName,
             ["kind"] = i.Kind.ToString().ToLowerInvariant(),
-            ["play"] = i.Play switch { Playability.Browser => "browser", Playability.WhenAllowed => "some", Playability.App => "apps", _ => "none" },
+            ["play"] = i.Play switch { Playability.Browser => "browser", Playability.SomeBrowsers => "some", Playability.AppsOnly => "apps", _ => "none" },
             ["note"] = i.Note,
             ["artist"] = i.Artist,
             ["album"] = i.Album,

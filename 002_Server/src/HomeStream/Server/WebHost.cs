@@ -199,7 +199,7 @@ public static class WebHost
                     var device = server.Auth.ValidateSession(authz[7..].Trim(), RemoteIp(ctx));
                     // A bearer token is accepted only for Player devices, and a cookie only for
                     // non-Player devices, so neither credential works on the other path.
-                    if (device is null || device.Kind != DeviceKind.Player)
+                    if (device is null || device.Kind != DeviceKind.Viewer)
                     {
                         ctx.Response.StatusCode = 401;
                         await ctx.Response.WriteAsJsonAsync(new { error = "Please sign in again." });
@@ -247,7 +247,7 @@ public static class WebHost
                     if (!IsPublicApi(path))
                     {
                         var device = server.Auth.ValidateSession(ctx.Request.Cookies[SessionCookie], RemoteIp(ctx));
-                        if (device is null || device.Kind == DeviceKind.Player)
+                        if (device is null || device.Kind == DeviceKind.Viewer)
                         {
                             ctx.Response.StatusCode = 401;
                             await ctx.Response.WriteAsJsonAsync(new { error = "Please sign in." });

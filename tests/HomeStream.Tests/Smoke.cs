@@ -1,0 +1,1 @@
+namespace HomeStream.Tests; public class Smoke { [Fact] public void Builds() { } }
