@@ -1,1 +1,0 @@
-namespace HomeStream.Tests; public class Smoke { [Fact] public void Builds() { } }
