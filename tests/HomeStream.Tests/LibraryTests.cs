@@ -1,7 +1,6 @@
 using HomeStream.Config;
 using HomeStream.Dlna;
 using HomeStream.Media;
-using HomeStream.Runtime;
 
 namespace HomeStream.Tests;
 
@@ -92,24 +91,5 @@ public class LibraryTests
         Assert.Contains("duration=\"1:01:01.500\"", didl);
         Assert.Contains(">http://10.0.0.1:8080/dlna/media/abc.mp3</res>", didl);
         Assert.Contains("<errorCode>701</errorCode><errorDescription>No such object</errorDescription>", DlnaXml.SoapFault(701, "No such object"));
-    }
-
-    [Fact]
-    public void DependencyCheckNamesAMissingProgramFileAndAMissingFramework()
-    {
-        var folder = MediaFiles.TempFolder();
-        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f).StartsWith("homestream-", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f) == "HomeStream.dll"))
-            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
-        Assert.True(RuntimeCheck.Check(folder).Ok, RuntimeCheck.Check(folder).Describe());
-
-        File.Delete(Path.Combine(folder, "homestream-server.deps.json"));
-        File.WriteAllText(Path.Combine(folder, "homestream-settings.runtimeconfig.json"),
-            """{"runtimeOptions":{"framework":{"name":"Microsoft.NETCore.App","version":"99.0.0"}}}""");
-        var report = RuntimeCheck.Check(folder);
-        Assert.Equal(["homestream-server.deps.json"], report.MissingFiles);
-        var missing = report.MissingFrameworks.Single();
-        Assert.Equal((".NET Runtime 99.0", "homestream-settings"), (missing.FriendlyName, missing.NeededBy.Single()));
-        Assert.NotEmpty(missing.InstalledVersions);
-        Assert.EndsWith("/99.0", report.DownloadUrl);
     }
 }

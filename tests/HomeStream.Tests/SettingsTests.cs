@@ -4,6 +4,7 @@ using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using HomeStream.Config;
+using HomeStream.Runtime;
 using HomeStream.Security;
 using HomeStream.Settings;
 
@@ -236,5 +237,36 @@ public class SettingsTests
         {
             Console.SetOut(oldOut);
         }
+    }
+
+    [Fact]
+    public void DependencyCheckNamesAMissingProgramFileAndAMissingFramework()
+    {
+        var folder = MediaFiles.TempFolder();
+        foreach (var file in Directory.GetFiles(AppContext.BaseDirectory).Where(f => Path.GetFileName(f).StartsWith("homestream-", StringComparison.OrdinalIgnoreCase) || Path.GetFileName(f) == "HomeStream.dll"))
+            File.Copy(file, Path.Combine(folder, Path.GetFileName(file)));
+        Assert.True(RuntimeCheck.Check(folder).Ok, RuntimeCheck.Check(folder).Describe());
+
+        File.Delete(Path.Combine(folder, "homestream-server.deps.json"));
+        File.WriteAllText(Path.Combine(folder, "homestream-settings.runtimeconfig.json"),
+            """{"runtimeOptions":{"framework":{"name":"Microsoft.NETCore.App","version":"99.0.0"}}}""");
+        var report = RuntimeCheck.Check(folder);
+        Assert.Equal(["homestream-server.deps.json"], report.MissingFiles);
+        var missing = report.MissingFrameworks.Single();
+        Assert.Equal((".NET Runtime 99.0", "homestream-settings"), (missing.FriendlyName, missing.NeededBy.Single()));
+        Assert.NotEmpty(missing.InstalledVersions);
+        Assert.EndsWith("/99.0", report.DownloadUrl);
+
+        // A DOTNET_ROOT without .NET in it: the host is missing, and the runtimes found elsewhere are named.
+        var root = Environment.GetEnvironmentVariable("DOTNET_ROOT");
+        Environment.SetEnvironmentVariable("DOTNET_ROOT", MediaFiles.TempFolder());
+        try
+        {
+            var elsewhere = RuntimeCheck.Check(folder);
+            Assert.False(elsewhere.HostFound);
+            Assert.Equal("DOTNET_ROOT", elsewhere.DotnetRootSource);
+            Assert.NotNull(elsewhere.MissingFrameworks.First(m => m.Name == "Microsoft.NETCore.App").FoundElsewhere);
+        }
+        finally { Environment.SetEnvironmentVariable("DOTNET_ROOT", root); }
     }
 }

@@ -42,43 +42,54 @@ public static class RuntimeCheck
         report.NeedsInstalledRuntime = wanted.Count > 0;
         if (!report.NeedsInstalledRuntime) return report;
 
-        (report.DotnetRoot, report.DotnetRootSource) = FindDotnetRoot();
-        var host = report.DotnetRoot is null ? null : Path.Combine(report.DotnetRoot, OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet");
-        report.HostFound = host is not null && File.Exists(host);
+        var roots = Roots().DistinctBy(r => r.Root).ToList();
+        var exe = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
+        // DOTNET_ROOT is used even without a host in it, as the .NET host itself does.
+        var (root, source) = roots.FirstOrDefault(r => r.Source == "DOTNET_ROOT" || File.Exists(Path.Combine(r.Root, exe)));
+        (report.DotnetRoot, report.DotnetRootSource) = (root, source ?? "not found");
+        report.HostFound = root is not null && File.Exists(Path.Combine(root, exe));
 
         foreach (var group in wanted.GroupBy(w => (w.Name, w.Version)))
         {
-            var installed = report.DotnetRoot is not null && Directory.Exists(Path.Combine(report.DotnetRoot, "shared", group.Key.Name))
-                ? Directory.GetDirectories(Path.Combine(report.DotnetRoot, "shared", group.Key.Name)).Select(Path.GetFileName).OfType<string>().ToList()
-                : [];
             if (!TryParseVersion(group.Key.Version, out var need, out _)) continue;
-            if (installed.Any(v => TryParseVersion(v, out var have, out _) && have.Major == need.Major && have >= need)) continue;
+            bool Suits(string version) => TryParseVersion(version, out var have, out _) && have.Major == need.Major && have >= need;
+            var installed = root is null ? [] : Installed(root, group.Key.Name);
+            if (installed.Any(Suits)) continue;
             var missing = new MissingFramework { Name = group.Key.Name, Version = group.Key.Version };
             missing.NeededBy.AddRange(group.Select(w => w.Program).Distinct());
             missing.InstalledVersions.AddRange(installed.Order());
+            missing.FoundElsewhere = roots.Where(r => r.Root != root)
+                .SelectMany(r => Installed(r.Root, group.Key.Name).Where(Suits).Select(v => $"{v} in {r.Root}"))
+                .FirstOrDefault();
             report.MissingFrameworks.Add(missing);
         }
         return report;
     }
 
-    /// <summary>DOTNET_ROOT, else the usual install folders, else the dotnet found on PATH.</summary>
-    private static (string? Root, string Source) FindDotnetRoot()
+    /// <summary>The versions of a shared framework in one .NET folder.</summary>
+    private static List<string> Installed(string root, string framework)
     {
-        if (Environment.GetEnvironmentVariable("DOTNET_ROOT") is { Length: > 0 } fromEnvironment) return (fromEnvironment, "DOTNET_ROOT");
-        var exe = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
+        var dir = Path.Combine(root, "shared", framework);
+        return Directory.Exists(dir) ? Directory.GetDirectories(dir).Select(d => Path.GetFileName(d)).ToList() : [];
+    }
+
+    /// <summary>Where .NET may be, in the host's order: DOTNET_ROOT, the usual install folders, the dotnet found on PATH.</summary>
+    private static IEnumerable<(string Root, string Source)> Roots()
+    {
+        if (Environment.GetEnvironmentVariable("DOTNET_ROOT") is { Length: > 0 } fromEnvironment) yield return (fromEnvironment, "DOTNET_ROOT");
         string[] usual = OperatingSystem.IsWindows()
             ? [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet")]
             : ["/usr/share/dotnet", "/usr/lib/dotnet", "/usr/local/share/dotnet", "/opt/dotnet", "/usr/local/dotnet"];
-        if (usual.FirstOrDefault(d => File.Exists(Path.Combine(d, exe))) is { } found) return (found, "install folder");
+        foreach (var dir in usual) yield return (dir, "install folder");
+        var exe = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
         foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             var candidate = new FileInfo(Path.Combine(dir, exe));
             if (!candidate.Exists) continue;
             // On Linux PATH usually holds a link into the real install folder.
             var target = candidate.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? candidate.FullName;
-            return (Path.GetDirectoryName(target), "PATH");
+            yield return (Path.GetDirectoryName(target)!, "PATH");
         }
-        return (null, "not found");
     }
 
     /// <summary>Reads "9.0.5" or "10.0.0-preview.3": the numeric version, and the pre-release label after '-'.</summary>
