@@ -47,6 +47,8 @@ public sealed class ServerFixture : IAsyncLifetime
         ConfigStore.Write(Store.ConfigFile, config);
         new SettingsActions(Store).SetPassword(Password);
 
+        // The announcements go to loopback, never to the multicast group.
+        Environment.SetEnvironmentVariable("HOMESTREAM_SSDP_GROUP", "127.0.0.1");
         Server = new MediaServer(Store, new FileLog(Store.LogFile, false), "test");
         _run = Server.RunAsync(_stop.Token);
         for (var i = 0; i < 200 && !File.Exists(Store.StatusFile); i++) await Task.Delay(100);

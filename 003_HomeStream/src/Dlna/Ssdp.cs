@@ -11,7 +11,8 @@ namespace HomeStream.Dlna;
 public sealed class Ssdp : IAsyncDisposable
 {
     private const int Port = 1900;
-    private static readonly IPAddress Group = IPAddress.Parse("239.255.255.250");
+    /// <summary>The SSDP multicast group; HOMESTREAM_SSDP_GROUP points it at another address, such as loopback for tests and tries.</summary>
+    private static readonly IPAddress Group = IPAddress.Parse(Environment.GetEnvironmentVariable("HOMESTREAM_SSDP_GROUP") ?? "239.255.255.250");
     /// <summary>
     /// Order matters: Types[1] is the MediaServer type used to answer searches for any MediaServer
     /// version.
