@@ -17,6 +17,9 @@ public static class RuntimeCheck
         "HomeStream.dll",
     ];
 
+    /// <summary>The .NET host's file name.</summary>
+    private static readonly string Exe = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
+
     public static RuntimeReport Check(string folder)
     {
         var report = new RuntimeReport { Architecture = RuntimeInformation.OSArchitecture.ToString().ToLowerInvariant() };
@@ -43,11 +46,10 @@ public static class RuntimeCheck
         if (!report.NeedsInstalledRuntime) return report;
 
         var roots = Roots().DistinctBy(r => r.Root).ToList();
-        var exe = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
         // DOTNET_ROOT is used even without a host in it, as the .NET host itself does.
-        var (root, source) = roots.FirstOrDefault(r => r.Source == "DOTNET_ROOT" || File.Exists(Path.Combine(r.Root, exe)));
+        var (root, source) = roots.FirstOrDefault(r => r.Source == "DOTNET_ROOT" || File.Exists(Path.Combine(r.Root, Exe)));
         (report.DotnetRoot, report.DotnetRootSource) = (root, source ?? "not found");
-        report.HostFound = root is not null && File.Exists(Path.Combine(root, exe));
+        report.HostFound = root is not null && File.Exists(Path.Combine(root, Exe));
 
         foreach (var group in wanted.GroupBy(w => (w.Name, w.Version)))
         {
@@ -81,10 +83,9 @@ public static class RuntimeCheck
             ? [Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "dotnet")]
             : ["/usr/share/dotnet", "/usr/lib/dotnet", "/usr/local/share/dotnet", "/opt/dotnet", "/usr/local/dotnet"];
         foreach (var dir in usual) yield return (dir, "install folder");
-        var exe = OperatingSystem.IsWindows() ? "dotnet.exe" : "dotnet";
         foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "").Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
-            var candidate = new FileInfo(Path.Combine(dir, exe));
+            var candidate = new FileInfo(Path.Combine(dir, Exe));
             if (!candidate.Exists) continue;
             // On Linux PATH usually holds a link into the real install folder.
             var target = candidate.ResolveLinkTarget(returnFinalTarget: true)?.FullName ?? candidate.FullName;

@@ -20,12 +20,8 @@ public static class TlsCertificate
     public static X509Certificate2 LoadOrCreate(ConfigStore store, ILog log)
     {
         var file = ServerFile(store);
-        if (File.Exists(file))
-        {
-            var existing = X509CertificateLoader.LoadPkcs12FromFile(file, null, X509KeyStorageFlags.Exportable);
-            if (existing.NotAfter > DateTime.Now.AddDays(1)) return existing;
-            log.Info("The HTTPS certificate has expired; making a new one.");
-        }
+        if (LoadValid(file, days: 1) is { } existing) return existing;
+        if (File.Exists(file)) log.Info("The HTTPS certificate has expired; making a new one.");
 
         using var ca = LoadOrCreateCa(store);
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
@@ -72,14 +68,18 @@ public static class TlsCertificate
 
     public static string Hex(byte[] hash) => Convert.ToHexString(hash).Chunk(2).Select(c => new string(c)).Aggregate((a, b) => a + ":" + b);
 
+    /// <summary>The kept certificate, when it is still valid for the given number of days; else null.</summary>
+    private static X509Certificate2? LoadValid(string file, int days)
+    {
+        if (!File.Exists(file)) return null;
+        var existing = X509CertificateLoader.LoadPkcs12FromFile(file, null, X509KeyStorageFlags.Exportable);
+        return existing.NotAfter > DateTime.Now.AddDays(days) ? existing : null;
+    }
+
     private static X509Certificate2 LoadOrCreateCa(ConfigStore store)
     {
         var file = CaFile(store);
-        if (File.Exists(file))
-        {
-            var existing = X509CertificateLoader.LoadPkcs12FromFile(file, null, X509KeyStorageFlags.Exportable);
-            if (existing.NotAfter > DateTime.Now.AddDays(30)) return existing;
-        }
+        if (LoadValid(file, days: 30) is { } existing) return existing;
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         var request = new CertificateRequest($"CN=HomeStream local authority ({Environment.MachineName})", key, HashAlgorithmName.SHA256);
         request.CertificateExtensions.Add(new X509BasicConstraintsExtension(true, true, 0, true));
