@@ -213,13 +213,18 @@ public class ServerTests(ServerFixture fx) : IClassFixture<ServerFixture>
     [Fact]
     public async Task SsdpAnswersAnMSearchOnLoopback()
     {
-        using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        var search = "M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 1\r\nST: urn:schemas-upnp-org:device:MediaServer:1\r\n\r\n"u8.ToArray();
-        await udp.SendAsync(search, new IPEndPoint(IPAddress.Loopback, 1900));
-        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        var reply = Encoding.ASCII.GetString((await udp.ReceiveAsync(timeout.Token)).Buffer);
-        Assert.Contains($"LOCATION: http://127.0.0.1:{fx.HttpPort}/dlna/description.xml", reply);
-        Assert.Contains($"USN: uuid:{fx.Server.DlnaUuid}::urn:schemas-upnp-org:device:MediaServer:1", reply);
+        // Eight searches at once, each with MX 5: every answer comes within its own delay of at
+        // most 2 s, none waits for the delays of the others.
+        var search = "M-SEARCH * HTTP/1.1\r\nHOST: 239.255.255.250:1900\r\nMAN: \"ssdp:discover\"\r\nMX: 5\r\nST: urn:schemas-upnp-org:device:MediaServer:1\r\n\r\n"u8.ToArray();
+        using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
+        var replies = await Task.WhenAll(Enumerable.Range(0, 8).Select(async _ =>
+        {
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            await udp.SendAsync(search, new IPEndPoint(IPAddress.Loopback, 1900));
+            return Encoding.ASCII.GetString((await udp.ReceiveAsync(timeout.Token)).Buffer);
+        }));
+        Assert.Contains($"LOCATION: http://127.0.0.1:{fx.HttpPort}/dlna/description.xml", replies[7]);
+        Assert.Contains($"USN: uuid:{fx.Server.DlnaUuid}::urn:schemas-upnp-org:device:MediaServer:1", replies[7]);
     }
 
     [Fact]

@@ -112,30 +112,39 @@ public sealed class Ssdp : IAsyncDisposable
 
                 // MX seconds random delay before answering (spec requirement).
                 var mx = int.TryParse(Header(text, "MX"), out var m) ? Math.Clamp(m, 1, 5) : 1;
-                // MX is clamped to 1–5, and the delay runs from 50 ms up to, but not including,
-                // mx*400 ms: MX 3 gives 50–1199 ms. A missing or non-numeric MX counts as 1,
-                // giving 50–399 ms.
-                await Task.Delay(Random.Shared.Next(50, mx * 400), ct);
-
-                // Bound to the address on the searcher's network, so the reply leaves from the
-                // same address that LOCATION names.
-                using var reply = new UdpClient(new IPEndPoint(local, 0));
-                foreach (var st2 in targets)
+                // Each answer waits in its own task, so one search's delay never holds up the
+                // searches that arrive after it.
+                _ = Task.Run(async () =>
                 {
-                    // The uuid target uses the bare uuid as USN; every other target is uuid::type.
-                    var usn = st2.StartsWith("uuid:") ? st2 : $"uuid:{_uuid}::{st2}";
-                    // max-age 1800 s is 30 minutes, three times the 10-minute announce interval,
-                    // so an entry is refreshed before it expires.
-                    var response =
-                        "HTTP/1.1 200 OK\r\n" +
-                        "CACHE-CONTROL: max-age=1800\r\n" +
-                        $"DATE: {DateTime.UtcNow:R}\r\nEXT:\r\n" +
-                        $"LOCATION: http://{local}:{_httpPort}/dlna/description.xml\r\n" +
-                        $"SERVER: {_serverHeader}\r\n" +
-                        $"ST: {st2}\r\nUSN: {usn}\r\n\r\n";
-                    var bytes = System.Text.Encoding.ASCII.GetBytes(response);
-                    await reply.SendAsync(bytes, msg.RemoteEndPoint, ct);
-                }
+                    try
+                    {
+                        // MX is clamped to 1–5, and the delay runs from 50 ms up to, but not including,
+                        // mx*400 ms: MX 3 gives 50–1199 ms. A missing or non-numeric MX counts as 1,
+                        // giving 50–399 ms.
+                        await Task.Delay(Random.Shared.Next(50, mx * 400), ct);
+
+                        // Bound to the address on the searcher's network, so the reply leaves from the
+                        // same address that LOCATION names.
+                        using var reply = new UdpClient(new IPEndPoint(local, 0));
+                        foreach (var st2 in targets)
+                        {
+                            // The uuid target uses the bare uuid as USN; every other target is uuid::type.
+                            var usn = st2.StartsWith("uuid:") ? st2 : $"uuid:{_uuid}::{st2}";
+                            // max-age 1800 s is 30 minutes, three times the 10-minute announce interval,
+                            // so an entry is refreshed before it expires.
+                            var response =
+                                "HTTP/1.1 200 OK\r\n" +
+                                "CACHE-CONTROL: max-age=1800\r\n" +
+                                $"DATE: {DateTime.UtcNow:R}\r\nEXT:\r\n" +
+                                $"LOCATION: http://{local}:{_httpPort}/dlna/description.xml\r\n" +
+                                $"SERVER: {_serverHeader}\r\n" +
+                                $"ST: {st2}\r\nUSN: {usn}\r\n\r\n";
+                            var bytes = System.Text.Encoding.ASCII.GetBytes(response);
+                            await reply.SendAsync(bytes, msg.RemoteEndPoint, ct);
+                        }
+                    }
+                    catch (Exception ex) when (ex is SocketException or ObjectDisposedException or OperationCanceledException) { }
+                });
             }
             // One bad packet or a failed answer doesn't kill discovery forever —
             // we keep listening.
@@ -167,6 +176,10 @@ public sealed class Ssdp : IAsyncDisposable
                 // A TTL of 2 lets announcements cross at most one router.
                 udp.Client.SetSocketOption(SocketOptionLevel.IP,
                     SocketOptionName.MulticastTimeToLive, 2);
+                // Binding picks only the source address; IP_MULTICAST_IF makes the NOTIFY leave on
+                // this interface, the network that LOCATION names.
+                udp.Client.SetSocketOption(SocketOptionLevel.IP,
+                    SocketOptionName.MulticastInterface, ip.GetAddressBytes());
                 // Five NOTIFY messages go out per interface, each with LOCATION on that
                 // interface's address.
                 foreach (var st in Types.Append("uuid:" + _uuid))

@@ -34,7 +34,7 @@ public sealed class RuntimeReport
 		get
 		{
 			// Ask for the highest major that is missing; 10 when none is known.
-			int major = MissingFrameworks.Select(m => m.Major).DefaultIfEmpty(10).Max();
+			int major = MissingFrameworks.Select(m => m.Major).Where(m => m > 0).DefaultIfEmpty(10).Max();
 			return $"https://dotnet.microsoft.com/download/dotnet/{major}.0";
 		}
 	}

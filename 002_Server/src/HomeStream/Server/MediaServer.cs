@@ -170,7 +170,9 @@ public sealed class MediaServer
             _problem = $"Cannot listen on port {config.Port}{(NeedsHttp(config) ? $" / {config.HttpPort}" : "")}: {ex.Message}. " +
                        "Another program may use the port; choose another one in Settings.";
             Log.Error(_problem);
-            // A null _web makes the status list no URLs and keeps DLNA off.
+            // The host that was built but did not start is released; a null _web makes the status
+            // list no URLs and keeps DLNA off.
+            if (_web is not null) await _web.DisposeAsync();
             _web = null;
         }
 

@@ -393,7 +393,7 @@ public static class WebApi
             var snap = server.Library.Snapshot;
             if (!snap.Folders.TryGetValue(id, out var folder)) return Results.NotFound();
             // Folder keys include the scan time, so every rescan starts new folder cover entries.
-            var img = covers.Get("f" + id + server.Library.Snapshot.Scanned.Ticks, () => server.Library.FolderCover(folder, snap));
+            var img = covers.Get("f" + id + snap.Scanned.Ticks, () => server.Library.FolderCover(folder, snap));
             return Image(ctx, img);
         });
 
