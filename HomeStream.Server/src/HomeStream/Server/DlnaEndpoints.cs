@@ -5,7 +5,6 @@ using HomeStream.Dlna;
 using HomeStream.Media;
 using HomeStream.Net;
 using Microsoft.AspNetCore.Routing;
-using Kestrel = Microsoft.AspNetCore.Http;
 
 namespace HomeStream.Server;
 
@@ -30,9 +29,9 @@ public static class DlnaEndpoints
 
         // Off: not there at all.
         group.AddEndpointFilter(async (ctx, next) =>
-            MediaServer.DlnaOn(server.Config) ? await next(ctx) : Kestrel.Results.NotFound());
+            MediaServer.DlnaOn(server.Config) ? await next(ctx) : Results.NotFound());
 
-        group.MapGet("/description.xml", (Kestrel.HttpContext ctx) =>
+        group.MapGet("/description.xml", (HttpContext ctx) =>
         {
             // The description goes to any TV, approved or not, so an unapproved TV can still find
             // the server and show the waiting item.
@@ -44,7 +43,7 @@ public static class DlnaEndpoints
 
         // GENA. TVs subscribe; we acknowledge and send no notifications.
         group.MapMethods("/event/{service}", ["SUBSCRIBE", "UNSUBSCRIBE"],
-            (Kestrel.HttpContext ctx) =>
+            (HttpContext ctx) =>
             {
                 if (HttpMethods.Equals(ctx.Request.Method, "SUBSCRIBE"))
                 {
@@ -54,10 +53,10 @@ public static class DlnaEndpoints
                                                   ?? "uuid:" + Guid.NewGuid();
                     ctx.Response.Headers["TIMEOUT"] = "Second-1800";
                 }
-                return Kestrel.Results.Ok();
+                return Results.Ok();
             });
 
-        group.MapPost("/control/cm", async (Kestrel.HttpContext ctx) =>
+        group.MapPost("/control/cm", async (HttpContext ctx) =>
         {
             var soap = DlnaXml.ParseSoap(await ReadBody(ctx));
             // A body that fails to parse falls to the default arm. UPnP errors travel as a SOAP
@@ -76,7 +75,7 @@ public static class DlnaEndpoints
             };
         });
 
-        group.MapPost("/control/cd", async (Kestrel.HttpContext ctx) =>
+        group.MapPost("/control/cd", async (HttpContext ctx) =>
         {
             var soap = DlnaXml.ParseSoap(await ReadBody(ctx));
             if (soap is null) return Xml(DlnaXml.SoapFault(401, "Invalid Action"), 500);
@@ -98,11 +97,11 @@ public static class DlnaEndpoints
         });
 
         // The files. One URL per item; the extension is just convention.
-        group.MapMethods("/media/{file}", ["GET", "HEAD"], (Kestrel.HttpContext ctx, string file) =>
+        group.MapMethods("/media/{file}", ["GET", "HEAD"], (HttpContext ctx, string file) =>
         {
             string ip = WebHost.RemoteIp(ctx);
             if (!server.Auth.DlnaAllowed(ip, Agent(ctx)))
-                return Kestrel.Results.StatusCode(StatusCodes.Status403Forbidden);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             // The extension is dropped, so /media/abc.mp4 and /media/abc both look up id "abc".
             string id = Path.GetFileNameWithoutExtension(file);
@@ -110,7 +109,7 @@ public static class DlnaEndpoints
             // 404.
             if (!server.Library.Snapshot.Items.TryGetValue(id, out var item)
                 || item.Play == Playability.NotSupported || !File.Exists(item.FullPath))
-                return Kestrel.Results.NotFound();
+                return Results.NotFound();
 
             ctx.Response.Headers["transferMode.dlna.org"] = "Streaming";
             // OP=01 advertises byte-range seeking, which enableRangeProcessing below serves. CI=0
@@ -123,17 +122,17 @@ public static class DlnaEndpoints
                 .FirstOrDefault(d => d.Kind == DeviceKind.Dlna && d.Ip == ip)?.Name ?? ip;
             // HEAD probes record no activity. The entry ends when the response is disposed, after
             // streaming stops or the client leaves.
-            if (Kestrel.HttpMethods.IsGet(ctx.Request.Method))
+            if (HttpMethods.IsGet(ctx.Request.Method))
                 ctx.Response.RegisterForDispose(server.Activity.Begin(deviceName, item.Title, "DLNA", ip));
 
-            return Kestrel.Results.Stream(WebApi.OpenShared(item.FullPath), item.Mime,
+            return Results.Stream(WebApi.OpenShared(item.FullPath), item.Mime,
                 lastModified: item.Modified, enableRangeProcessing: true);
         });
 
-        group.MapGet("/art/{file}", (Kestrel.HttpContext ctx, string file) =>
+        group.MapGet("/art/{file}", (HttpContext ctx, string file) =>
         {
             if (!server.Auth.DlnaAllowed(WebHost.RemoteIp(ctx), Agent(ctx)))
-                return Kestrel.Results.StatusCode(StatusCodes.Status403Forbidden);
+                return Results.StatusCode(StatusCodes.Status403Forbidden);
 
             string id = Path.GetFileNameWithoutExtension(file);
             var snap = server.Library.Snapshot;
@@ -146,8 +145,8 @@ public static class DlnaEndpoints
                     : null;
 
             return art is { } cover
-                ? Kestrel.Results.Bytes(cover.Data, cover.Mime)
-                : Kestrel.Results.NotFound();
+                ? Results.Bytes(cover.Data, cover.Mime)
+                : Results.NotFound();
         });
     }
 
@@ -155,7 +154,7 @@ public static class DlnaEndpoints
     // Browse
     // ---------------------------------------------------------------
 
-    private static IResult Browse(Kestrel.HttpContext ctx, MediaServer server,
+    private static IResult Browse(HttpContext ctx, MediaServer server,
                                   Dictionary<string, string> args, bool approved)
     {
         string objectId = args.GetValueOrDefault("ObjectID") ?? "0";
@@ -265,14 +264,14 @@ public static class DlnaEndpoints
     /// <summary>
     /// X-AV-Client-Info is preferred when a TV sends it. Otherwise User-Agent is used.
     /// </summary>
-    private static string? Agent(Kestrel.HttpContext ctx) =>
+    private static string? Agent(HttpContext ctx) =>
         ctx.Request.Headers["X-AV-Client-Info"].FirstOrDefault()
         ?? ctx.Request.Headers.UserAgent.FirstOrDefault();
 
     /// <summary>
     /// At most 64 Ki characters are read; the rest of a longer body is ignored.
     /// </summary>
-    private static async Task<string> ReadBody(Kestrel.HttpContext ctx)
+    private static async Task<string> ReadBody(HttpContext ctx)
     {
         using var reader = new StreamReader(ctx.Request.Body, Encoding.UTF8);
         var buf = new char[64 * 1024];
@@ -281,5 +280,5 @@ public static class DlnaEndpoints
     }
 
     private static IResult Xml(string xml, int status = 200) =>
-        Kestrel.Results.Text(xml, "text/xml; charset=\"utf-8\"", Encoding.UTF8, status);
+        Results.Text(xml, "text/xml; charset=\"utf-8\"", Encoding.UTF8, status);
 }
