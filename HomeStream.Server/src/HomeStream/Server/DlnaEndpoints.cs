@@ -114,8 +114,7 @@ public static class DlnaEndpoints
             ctx.Response.Headers["transferMode.dlna.org"] = "Streaming";
             // OP=01 advertises byte-range seeking, which enableRangeProcessing below serves. CI=0
             // marks the file as not converted.
-            ctx.Response.Headers["contentFeatures.dlna.org"] =
-                "DLNA.ORG_OP=01;DLNA.ORG_CI=0;DLNA.ORG_FLAGS=01700000000000000000000000000000";
+            ctx.Response.Headers["contentFeatures.dlna.org"] = DlnaXml.ContentFlags;
 
             // Activity shows the TV's name, or its address when it has none.
             string deviceName = server.Auth.Devices.Devices
@@ -208,7 +207,7 @@ public static class DlnaEndpoints
 
         IResult Didl(List<string> items, int totalMatches)
         {
-            string result = string.Concat(DlnaXml.DidlStart, string.Concat(items), "</DIDL-Lite>");
+            string result = string.Concat(DlnaXml.DidlStart, string.Concat(items), DlnaXml.DidlEnd);
             return Xml(DlnaXml.SoapResponse("ContentDirectory", "Browse",
                 ("Result", result), ("NumberReturned", items.Count.ToString()),
                 ("TotalMatches", totalMatches.ToString()), ("UpdateID", UpdateId(server).ToString())));
@@ -232,9 +231,9 @@ public static class DlnaEndpoints
         if (objectId == "0")
             all = roots.Where(r => r.PlayableCount > 0).Select(r => DlnaXml.Container(r.Id, "0", r.Name, Children(r).Count()));
         else if (snap.Folders.TryGetValue(objectId, out var folder))
-            all = Children(folder).Select(x => x.Item1 is { } sub
+            all = Children(folder).Select(x => x.Folder is { } sub
                 ? DlnaXml.Container(sub.Id, folder.Id, sub.Name, Children(sub).Count())
-                : DlnaXml.Item(x.Item2!, folder.Id, baseUrl, HasArt(x.Item2!, snap)));
+                : DlnaXml.Item(x.Item!, folder.Id, baseUrl, HasArt(x.Item!, snap)));
         else return Xml(DlnaXml.SoapFault(701, "No such object"), 500);
 
         // The full list is built so TotalMatches is the full size before paging. With 1200
