@@ -18,7 +18,7 @@ public static class WebApi
         app.MapGet("/api/me", (HttpContext ctx) =>
         {
             var cfg = server.Config;
-            var device = server.Auth.ValidateSession(ctx.Request.Cookies["hs_session"], WebHost.RemoteIp(ctx));
+            var device = server.Auth.ValidateSession(ctx.Request.Cookies[WebHost.SessionCookie], WebHost.RemoteIp(ctx));
             // The first problem that matches is reported, so ViewerOnly hides all the others.
             string? needsSetup =
                 cfg.ViewerOnly ? "This server only accepts the HomeStream Player app. Pair the app with the QR code in HomeStream Settings." :
@@ -43,21 +43,21 @@ public static class WebApi
             // Inputs are cut to 300 and 20 characters before reaching Auth. A missing field is
             // sent as "".
             var r = await server.Auth.LoginAsync(Limit(body.Password, 300), Limit(body.Code, 20),
-                ctx.Request.Cookies["hs_device"], WebHost.RemoteIp(ctx), ctx.Request.Headers.UserAgent.ToString());
+                ctx.Request.Cookies[WebHost.DeviceCookie], WebHost.RemoteIp(ctx), ctx.Request.Headers.UserAgent.ToString());
             return LoginResponse(ctx, r, server.Config);
         });
 
         app.MapPost("/api/login/poll", (HttpContext ctx, PollBody body) =>
             LoginResponse(ctx,
-                server.Auth.Poll(Limit(body.Ticket, 100), ctx.Request.Cookies["hs_device"]),
+                server.Auth.Poll(Limit(body.Ticket, 100), ctx.Request.Cookies[WebHost.DeviceCookie]),
                 server.Config));
 
         app.MapPost("/api/logout", (HttpContext ctx) =>
         {
-            server.Auth.Logout(ctx.Request.Cookies["hs_session"]);
+            server.Auth.Logout(ctx.Request.Cookies[WebHost.SessionCookie]);
             // The deletion uses the same Path, Secure and SameSite the cookie was set with, so the
             // browser matches it.
-            ctx.Response.Cookies.Delete("hs_session", new CookieOptions { Secure = true, SameSite = SameSiteMode.Strict, Path = "/" });
+            ctx.Response.Cookies.Delete(WebHost.SessionCookie, new CookieOptions { Secure = true, SameSite = SameSiteMode.Strict, Path = "/" });
             return Results.Ok(new { ok = true });
         });
 
@@ -485,7 +485,7 @@ public static class WebApi
         // Each cookie is set only when its token is present. The device cookie lasts 400 days, and
         // the session cookie lasts SessionDays.
         if (r.DeviceToken != null)
-            ctx.Response.Cookies.Append("hs_device", r.DeviceToken, new CookieOptions
+            ctx.Response.Cookies.Append(WebHost.DeviceCookie, r.DeviceToken, new CookieOptions
             {
                 HttpOnly = true,
                 Secure = true,
@@ -495,7 +495,7 @@ public static class WebApi
                 IsEssential = true
             });
         if (r.SessionToken != null)
-            ctx.Response.Cookies.Append("hs_session", r.SessionToken, new CookieOptions
+            ctx.Response.Cookies.Append(WebHost.SessionCookie, r.SessionToken, new CookieOptions
             {
                 HttpOnly = true,
                 Secure = true,
