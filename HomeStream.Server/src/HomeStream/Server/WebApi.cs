@@ -112,10 +112,10 @@ public static class WebApi
                 favourite = data.Favourites.Contains(folder.Id),
                 folders = folder.Folders.Select(f => snap.Folders[f])
                     .Where(f => f.PlayableCount > 0 || server.Config.ShowUnsupportedFiles)
-                    .Select(f => (object)FolderDto(f, snap, data)),
-                items = items.Where(i => i.Play != Playability.NotSupported).Select(i => (object)ItemDto(i, snap, data)),
+                    .Select(f => FolderDto(f, snap, data)),
+                items = items.Where(i => i.Play != Playability.NotSupported).Select(i => ItemDto(i, snap, data)),
                 notPlayable = server.Config.ShowUnsupportedFiles
-                    ? items.Where(i => i.Play == Playability.NotSupported).Select(i => (object)new { file = i.FileName, reason = i.Note ?? "Not supported" })
+                    ? items.Where(i => i.Play == Playability.NotSupported).Select(i => new { file = i.FileName, reason = i.Note ?? "Not supported" })
                     : Enumerable.Empty<object>()
             });
         });
@@ -144,9 +144,9 @@ public static class WebApi
             // ParentId null marks a library root; roots are left out of search. Results are capped
             // at 60 folders and 200 items.
             var folders = snap.Folders.Values.Where(f => f.ParentId != null && f.PlayableCount > 0 && Match(f.Name))
-                .OrderBy(f => f.Name, NaturalComparer.Instance).Take(60).Select(f => (object)FolderDto(f, snap, data));
+                .OrderBy(f => f.Name, NaturalComparer.Instance).Take(60).Select(f => FolderDto(f, snap, data));
             var items = snap.Items.Values.Where(i => i.Play != Playability.NotSupported && Match(i.Title, i.Artist, i.Album, i.FileName))
-                .OrderBy(i => i.Title, NaturalComparer.Instance).Take(200).Select(i => (object)ItemDto(i, snap, data));
+                .OrderBy(i => i.Title, NaturalComparer.Instance).Take(200).Select(i => ItemDto(i, snap, data));
             return Results.Json(new { folders, items });
         });
 
