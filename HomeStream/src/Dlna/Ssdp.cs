@@ -26,7 +26,7 @@ public sealed class Ssdp : IAsyncDisposable
 
     private readonly string _uuid;
     private readonly int _httpPort;
-    private readonly HomeStream.Net.NetworkGuard _guard;
+    private readonly NetworkGuard _guard;
     private readonly ILog _log;
     private readonly string _serverHeader;
 
@@ -34,7 +34,7 @@ public sealed class Ssdp : IAsyncDisposable
     private CancellationTokenSource? _cts;
     private Task? _receive, _announce;
 
-    public Ssdp(string uuid, int httpPort, HomeStream.Net.NetworkGuard guard, ILog log)
+    public Ssdp(string uuid, int httpPort, NetworkGuard guard, ILog log)
     {
         _uuid = uuid; _httpPort = httpPort; _guard = guard; _log = log;
         _serverHeader = $"{(OperatingSystem.IsWindows() ? "Windows" : (OperatingSystem.IsMacOS() ? "macOS" : "Linux"))}/1.0 UPnP/1.0 HomeStream/1.0";
@@ -105,7 +105,7 @@ public sealed class Ssdp : IAsyncDisposable
                 IEnumerable<string> targets = st == "ssdp:all"
                     ? Types.Append("uuid:" + _uuid)
                     : Types.Contains(st) || st == "uuid:" + _uuid ? new[] { st }
-                    : st.StartsWith("urn:schemas-upnp-org:device:MediaServer:") ? new[] { Types[1]! }
+                    : st.StartsWith("urn:schemas-upnp-org:device:MediaServer:") ? new[] { Types[1] }
                     : Array.Empty<string>();
                 var local = LocalAddressFor(msg.RemoteEndPoint.Address);
                 if (local == null) continue;

@@ -252,14 +252,13 @@ public static class MediaProbe
                     uint wellKnown = BinaryPrimitives.ReadUInt32BigEndian(d.AsSpan(ds)) & 0x00FFFFFF;
                     var val = d.AsSpan(ds + 8, dl - 8);
                     string text = Encoding.UTF8.GetString(val).Trim('\0', ' ');
-                    string Text() => text;
                     switch (tag)
                     {
-                        case "©nam": r.Title ??= Text(); break;
-                        case "©ART": r.Artist ??= Text(); break;
-                        case "aART": r.AlbumArtist ??= Text(); break;
-                        case "©alb": r.Album ??= Text(); break;
-                        case "©day": r.Year ??= ParseYear(Text()); break;
+                        case "©nam": r.Title ??= text; break;
+                        case "©ART": r.Artist ??= text; break;
+                        case "aART": r.AlbumArtist ??= text; break;
+                        case "©alb": r.Album ??= text; break;
+                        case "©day": r.Year ??= ParseYear(text); break;
                         case "trkn" when val.Length >= 4:
                             // The track and disc numbers sit in value bytes 2 and 3. Zero becomes
                             // null so a later tag can still fill it.
@@ -456,7 +455,7 @@ public static class MediaProbe
             // The size is bounds-checked against the parent before it is yielded. An unknown size
             // in a buffer therefore ends the walk instead of overrunning it.
             if (size < 0 || p + size > end) yield break;
-            yield return (id, ((int)p, (int)size));
+            yield return (id, (p, (int)size));
             p += (int)size;
         }
     }

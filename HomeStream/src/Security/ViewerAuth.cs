@@ -10,11 +10,11 @@ namespace HomeStream.Security;
 /// Sign-in for viewer apps. Every login proves two things: the password (something you know) and a
 /// signature over a fresh nonce with the key the device generated at pairing (something you have).
 /// </summary>
-public sealed class ViewerAuth(AuthService auth, ServerIdentity identity, Ops.ILog log)
+public sealed class ViewerAuth(AuthService auth, ServerIdentity identity, ILog log)
 {
     private readonly AuthService _auth = auth;
     private readonly ServerIdentity _identity = identity;
-    private readonly Ops.ILog _log = log;
+    private readonly ILog _log = log;
     public const string HelloLabel = "HomeStream viewer hello v1";
     public const string LoginLabel = "HomeStream viewer login v1";
     public const string PairingLabel = "HomeStream viewer pairing v1";
@@ -67,7 +67,7 @@ public sealed class ViewerAuth(AuthService auth, ServerIdentity identity, Ops.IL
         if (locked > 0)
             return new LoginResult(LoginOutcome.LockedOut,
                 $"Too many failed attempts. Sign-in is locked for {Math.Ceiling(locked / 60.0)} more minute(s).",
-                null, null, null, null, null, locked);
+                RetryAfterSeconds: locked);
 
         // TryRemove consumes the nonce before the expiry test, so each server nonce is usable once
         // even when the attempt fails. This early return does not register a failure.
@@ -172,7 +172,7 @@ public sealed class ViewerAuth(AuthService auth, ServerIdentity identity, Ops.IL
         await Task.Delay(_auth.RegisterFailure(ip, config));
         var locked = _auth.LockedFor(config);
         return locked > 0
-            ? new LoginResult(LoginOutcome.LockedOut, $"Too many failed attempts. Sign-in is locked for {Math.Ceiling(locked / 60.0)} minute(s).", null, null, null, null, null, locked)
+            ? new LoginResult(LoginOutcome.LockedOut, $"Too many failed attempts. Sign-in is locked for {Math.Ceiling(locked / 60.0)} minute(s).", RetryAfterSeconds: locked)
             : new LoginResult(LoginOutcome.Invalid, "Sign-in failed: wrong password, or this device is not (or no longer) paired. Scan a new QR code if needed.");
     }
 
