@@ -19,7 +19,7 @@ public sealed class ViewerAuth(AuthService auth, ServerIdentity identity, ILog l
     public const string LoginLabel = "HomeStream viewer login v1";
     public const string PairingLabel = "HomeStream viewer pairing v1";
     private static readonly TimeSpan NonceLifetime = TimeSpan.FromSeconds(60);
-    private static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(24);
+    public static readonly TimeSpan TokenLifetime = TimeSpan.FromHours(24);
 
     /// <summary>nonce → (client's nonce, expiry). One-shot, so a signature cannot be replayed.</summary>
     private readonly ConcurrentDictionary<string, (byte[] ClientNonce, DateTimeOffset Expires)> _nonces = new();

@@ -50,7 +50,7 @@ public static class ViewerApi
             // Retry-After is sent only for a positive delay.
             if (result.RetryAfterSeconds > 0) ctx.Response.Headers["Retry-After"] = result.RetryAfterSeconds.ToString();
             // The status field is the lowercased outcome name, e.g. "lockedout".
-            // expiresInSeconds is 86400 (24 h) only when a token was issued, otherwise 0.
+            // expiresInSeconds is the app session's lifetime only when a token was issued, otherwise 0.
             return Results.Json(
                 new
                 {
@@ -58,7 +58,7 @@ public static class ViewerApi
                     message = result.Message,
                     token = result.SessionToken,
                     deviceName = result.DeviceName,
-                    expiresInSeconds = result.SessionToken is null ? 0 : 86400,
+                    expiresInSeconds = result.SessionToken is null ? 0 : (int)ViewerAuth.TokenLifetime.TotalSeconds,
                     serverName = server.Config.ServerName,
                 },
                 statusCode: status);
