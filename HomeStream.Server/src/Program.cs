@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using HomeStream;
 using HomeStream.Config;
 using HomeStream.Server;
 

@@ -9,7 +9,6 @@ using System.Text;
 using HomeStream.Config;
 using HomeStream.Media;
 using HomeStream.Qr;
-using HomeStream.Runtime;
 using HomeStream.Security;
 using HomeStream.Service;
 using HomeStream.Settings;

@@ -1,4 +1,3 @@
-using HomeStream.Config;
 using HomeStream.Media;
 
 namespace HomeStream.Tests;

@@ -1,7 +1,5 @@
 using System.Net;
-using System.Net.NetworkInformation;
 using System.Net.Sockets;
-using System.Text;
 using HomeStream.Net;
 
 namespace HomeStream.Dlna;

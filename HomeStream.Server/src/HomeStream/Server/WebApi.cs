@@ -1,5 +1,4 @@
 using System.Text;
-using Microsoft.AspNetCore.Http.Extensions;
 using HomeStream.Config;
 using HomeStream.Media;
 using HomeStream.Security;
